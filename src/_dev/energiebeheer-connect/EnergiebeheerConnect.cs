@@ -21,7 +21,7 @@ using System.Threading.Tasks;
 
 class EnergiebeheerConnect
 {
-    const string ApiBase = "https://portal.example";
+    static readonly string ApiBase = Environment.GetEnvironmentVariable("ENERGIEBEHEER_API") ?? "https://portal.example";
     static readonly int[] PortList = new int[]{80,443,502,1883,8080,9000,6053};
 
     // Energiebeheer-kleuren
@@ -71,6 +71,7 @@ class EnergiebeheerConnect
                 _pfc = new PrivateFontCollection();
                 _pfc.AddMemoryFont(p, d.Length);
                 _fam = _pfc.Families[0];
+                using (Font t = new Font(_fam, 10f)) { int h = t.Height; } // Mono: faalt pas bij de eerste meting
             }
         } catch { _fam = null; }
     }
@@ -332,11 +333,12 @@ class EnergiebeheerConnect
     }
 
     static bool TryConnect(string ip,int port,int timeoutMs){
-        using (TcpClient c = new TcpClient()){
+        using (Socket c = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp)){
             try {
-                var ar = c.BeginConnect(ip,port,null,null);
-                if (ar.AsyncWaitHandle.WaitOne(timeoutMs) && c.Connected){
-                    c.EndConnect(ar);
+                // Niet-blokkerend verbinden en in de kernel wachten (Mono's AsyncWaitHandle hangt aan de thread-pool)
+                c.Blocking = false;
+                try { c.Connect(IPAddress.Parse(ip),port); } catch (SocketException) {}
+                if (c.Poll(timeoutMs*1000,SelectMode.SelectWrite) && (int)c.GetSocketOption(SocketOptionLevel.Socket,SocketOptionName.Error) == 0){
                     return true;
                 }
             } catch {}

@@ -65,7 +65,7 @@ public class App
         form.BeginInvoke((Action)(() => Get<Button>(button).PerformClick()));
         Form box = null;
         try { Until(() => (box = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form))) != null, 3); }
-        catch (TimeoutException) { Ui(() => 0); return null; }
+        catch (TimeoutException) { return null; }
         string text = box.Text + ": " + box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
         box.Invoke((Action)box.Close);
         Until(() => Ui(() => Application.OpenForms.Count) == 1, 5);

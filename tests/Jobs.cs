@@ -170,7 +170,8 @@ public class Jobs : IClassFixture<App>
         Assert.StartsWith("✓ De gegevens zijn met succes", Ui(() => Get<Label>("lblDone").Visible ? Get<Label>("lblDone").Text : ""));
         Assert.False(Ui(() => Get<Button>("btnSend").Visible));
 
-        var sent = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(app.Received.Single());
+        string line; lock (app.Received) line = app.Received.Single();
+        var sent = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line);
         Assert.Equal(Code, sent["code"]);
         Assert.Equal(Environment.MachineName, sent["host"]);
         string[] rows = Ui(() => grid.Rows.Cast<DataGridViewRow>().Skip(1)

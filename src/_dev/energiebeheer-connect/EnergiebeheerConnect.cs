@@ -106,7 +106,7 @@ class EnergiebeheerConnect
         form.Controls.Add(title);
 
         Label intro = new Label();
-        intro.Text = "Wij zoeken alleen naar uw slimme meter, omvormer en laadpaal - op een korte, vaste lijst. U ziet alles voordat er iets verstuurd wordt. Niets verlaat uw netwerk tot u op \'Versturen\' drukt.";
+        intro.Text = "Wij zoeken alleen naar uw slimme meter, omvormer en laadpaal - op een korte, vaste lijst. U ziet alles voordat er iets verstuurd wordt. Niets verlaat uw netwerk tot u op 'Versturen' drukt.";
         intro.Font = F(9.5f,FontStyle.Regular);
         intro.ForeColor = Muted;
         intro.Location = new Point(28,58);
@@ -305,14 +305,14 @@ class EnergiebeheerConnect
 
     static void Round(Control c, int r)
     {
-        System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
+        GraphicsPath path = new GraphicsPath();
         int w = c.Width, h = c.Height;
         path.AddArc(0,0,r,r,180,90);
         path.AddArc(w-r,0,r,r,270,90);
         path.AddArc(w-r,h-r,r,r,0,90);
         path.AddArc(0,h-r,r,r,90,90);
         path.CloseFigure();
-        c.Region = new System.Drawing.Region(path);
+        c.Region = new Region(path);
     }
 
     static string GetLocalSubnet(){

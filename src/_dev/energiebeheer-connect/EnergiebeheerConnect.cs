@@ -140,7 +140,6 @@ class EnergiebeheerConnect
         tablePanel.BackColor = Card;
         tablePanel.Location = new Point(28,174);
         tablePanel.Size = new Size(684,300);
-        tablePanel.Paint += delegate(object s, PaintEventArgs e){ };
         form.Controls.Add(tablePanel);
         Round(tablePanel,14);
 
